@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="ContactUs.ashx.cs" Class="com.evmetra.mongopro.Api.ContactUs" %>
