@@ -98,10 +98,9 @@ namespace com.evmetra.mongopro.Tests
         }
 
         [Fact]
-        public async Task DownloadSendsTheInstallerOfTheDType()
+        public async Task TheLinkInTheMailSendsTheInstallerOfTheDType()
         {
-            string query = new Uri(await RequireDownloadLink("Dora", "dora@example.com", 3)).Query;
-            HttpResponseMessage response = await Send("Api/Download.ashx" + query, null);
+            HttpResponseMessage response = await Send(await RequireDownloadLink("Dora", "dora@example.com", 3), null);
 
             Assert.Equal("application/octet-stream", response.Content.Headers.ContentType.MediaType);
             Assert.Equal("Setup_Linux_v3.6.tar.gz", response.Content.Headers.ContentDisposition.FileName);
