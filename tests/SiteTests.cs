@@ -17,19 +17,19 @@ namespace com.evmetra.mongopro.Tests
         private const string Site = "http://127.0.0.1:8080/";
         private static readonly HttpClient Client = new HttpClient();
 
-        private static Task<HttpResponseMessage> Send(string path, string json, bool withReferer = true)
+        private static Task<HttpResponseMessage> Send(string path, string json, string referer = Site)
         {
             HttpRequestMessage request = new HttpRequestMessage(json == null ? HttpMethod.Get : HttpMethod.Post, path.StartsWith("http") ? path : Site + path);
             if (json != null)
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-            if (withReferer)
-                request.Headers.Referrer = new Uri(Site);
+            if (referer != null)
+                request.Headers.Referrer = new Uri(referer);
             return Client.SendAsync(request);
         }
 
-        private static async Task<string> Post(string path, string json, bool withReferer = true)
+        private static async Task<string> Post(string path, string json, string referer = Site)
         {
-            return await (await Send(path, json, withReferer)).Content.ReadAsStringAsync();
+            return await (await Send(path, json, referer)).Content.ReadAsStringAsync();
         }
 
         private static string Answer(bool isSuccess, string message)
@@ -65,27 +65,35 @@ namespace com.evmetra.mongopro.Tests
         [Fact]
         public async Task ContactUsMailsTheInquiryToTheNotificationAddresses()
         {
-            string json = "{\"from\":\"Pricing page\",\"name\":\"Carol\",\"email\":\"carol@example.com\",\"phone\":\"0912345678\",\"dataNodeCounter\":5,\"txtMessage\":\"Price%20for%20five%20nodes%3F\"}";
+            string json = "{\"from\":\"Pricing page\",\"name\":\"Carol\",\"email\":\"carol@example.com\",\"phone\":\"0912345678\",\"dataNodeCounter\":5,\"txtMessage\":\"Price%20for%20five%20nodes%20%26%20support%3F\"}";
             Assert.Equal(Answer(true, "Thank you for your inquiry, our representative will contact you within 24hours."), await Post("Api/ContactUs.ashx", json));
 
             string mail = LastMailTo("sales@example.com");
             Assert.Equal(mail, LastMailTo("service@example.com"));
-            foreach (string field in new[] { "Pricing page", "Carol", "carol@example.com", "0912345678", "5", "Price for five nodes?" })
+            foreach (string field in new[] { "Pricing page", "Carol", "carol@example.com", "0912345678", "5", "Price for five nodes &amp; support?" })
                 Assert.Contains(field, mail);
         }
 
-        [Fact]
-        public async Task ContactUsRefusesACallWithoutRefererOrData()
+        [Theory]
+        [InlineData("Api/ContactUs.ashx")]
+        [InlineData("Api/RequireActivationKey.ashx")]
+        public async Task TheFormsRefuseACallWithoutTheSiteAsRefererOrWithoutData(string path)
         {
-            Assert.Equal(Answer(false, "Refuse to access!"), await Post("Api/ContactUs.ashx", "{\"name\":\"Carol\"}", false));
-            Assert.Equal(Answer(false, "Data is empty!"), await Post("Api/ContactUs.ashx", string.Empty));
+            string json = "{\"name\":\"Alice\",\"email\":\"alice@example.com\",\"dtype\":1}";
+            Assert.Equal(Answer(false, "Refuse to access!"), await Post(path, json, null));
+            Assert.Equal(Answer(false, "Refuse to access!"), await Post(path, json, "http://elsewhere.example/?from=127.0.0.1"));
+            Assert.Equal(Answer(false, "Data is empty!"), await Post(path, string.Empty));
         }
 
         [Fact]
         public async Task RequireActivationKeyMailsADownloadLinkWithAKey()
         {
             string link = await RequireDownloadLink("Alice", "alice@example.com", 1);
-            Assert.Matches("^" + Regex.Escape(Site) + "VerifyToDownload\\.aspx\\?name=Alice&email=alice@example\\.com&dtype=1&activationKey=[0-9A-Z]{20}$", link);
+            Assert.Matches("^" + Regex.Escape(Site) + "VerifyToDownload\\.aspx\\?name=Alice&email=alice%40example\\.com&dtype=1&activationKey=[0-9A-Z]{20}$", link);
+
+            link = await RequireDownloadLink("Tom & Jerry", "tom@example.com", 0);
+            Assert.StartsWith(Site + "VerifyToDownload.aspx?name=Tom%20%26%20Jerry&email=tom%40example.com&dtype=0&activationKey=", link);
+            Assert.StartsWith("Dear Tom &amp; Jerry,", LastMailTo("tom@example.com"));
         }
 
         [Theory]
@@ -111,7 +119,7 @@ namespace com.evmetra.mongopro.Tests
         public async Task DownloadSendsNothingForAnotherEmailOrAMissingField()
         {
             string query = new Uri(await RequireDownloadLink("Dora", "dora@example.com", 0)).Query;
-            foreach (string path in new[] { "Api/Download.ashx" + query.Replace("dora@", "bob@"), "Api/Download.ashx" + Regex.Replace(query, "&dtype=\\d", string.Empty) })
+            foreach (string path in new[] { "Api/Download.ashx" + query.Replace("dora%40", "bob%40"), "Api/Download.ashx" + Regex.Replace(query, "&dtype=\\d", string.Empty) })
             {
                 HttpResponseMessage response = await Send(path, null);
                 Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);

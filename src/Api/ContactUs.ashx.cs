@@ -16,7 +16,7 @@ namespace com.evmetra.mongopro.Api
         public void ProcessRequest(HttpContext context)
         {
             context.Response.ContentType = "application/json";
-            if (context.Request.UrlReferrer == null || !context.Request.UrlReferrer.AbsoluteUri.Contains(context.Request.Url.Host))
+            if (context.Request.UrlReferrer == null || !context.Request.UrlReferrer.Host.Equals(context.Request.Url.Host, StringComparison.OrdinalIgnoreCase))
             {
                 context.Response.Write(JsonConvert.SerializeObject(new { IsSuccess = false, Message = "Refuse to access!" }));
                 return;
@@ -53,12 +53,12 @@ namespace com.evmetra.mongopro.Api
             電話：{3}<br />
             Data Node數量：{4}<br />
             Comment or Question：{5}",
-                    data.From,
-                    data.Name,
-                    data.Email,
-                    data.Phone,
+                    HttpUtility.HtmlEncode(data.From),
+                    HttpUtility.HtmlEncode(data.Name),
+                    HttpUtility.HtmlEncode(data.Email),
+                    HttpUtility.HtmlEncode(data.Phone),
                     data.DataNodeCounter,
-                    Uri.UnescapeDataString(data.Message)
+                    HttpUtility.HtmlEncode(Uri.UnescapeDataString(data.Message))
                 );
             try
             {

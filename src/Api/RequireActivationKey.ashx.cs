@@ -15,7 +15,7 @@ namespace com.evmetra.mongopro.Api
         public void ProcessRequest(HttpContext context)
         {
             context.Response.ContentType = "application/json";
-            if (context.Request.UrlReferrer == null || !context.Request.UrlReferrer.AbsoluteUri.Contains(context.Request.Url.Host))
+            if (context.Request.UrlReferrer == null || !context.Request.UrlReferrer.Host.Equals(context.Request.Url.Host, StringComparison.OrdinalIgnoreCase))
             {
                 context.Response.Write(JsonConvert.SerializeObject(new { IsSuccess = false, Message = "Refuse to access!" }));
                 return;
@@ -58,8 +58,8 @@ namespace com.evmetra.mongopro.Api
                 context.Request.Url.Scheme,
                 context.Request.Url.Authority,
                 context.Request.ApplicationPath == null ? string.Empty : context.Request.ApplicationPath.TrimEnd('/'),
-                data.Name,
-                data.Email,
+                Uri.EscapeDataString(data.Name),
+                Uri.EscapeDataString(data.Email),
                 data.DType,
                 activateKey
                 );
@@ -98,7 +98,7 @@ namespace com.evmetra.mongopro.Api
             Enjoy!<br /><br />
             The Gudab team.<br /><br />
             Please do not reply to this email directly, if you encounter any issue downloading, please send us an email to service@mail.example",
-                    data.Name,
+                    HttpUtility.HtmlEncode(data.Name),
                     downloadLink,
                     dType                   
                 );

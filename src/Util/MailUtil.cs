@@ -66,7 +66,11 @@ namespace com.evmetra.mongopro.Util
                 message.Subject = subject;
                 message.Body = content;
                 message.IsBodyHtml = isHtml;
-                smtpClient.Send(message);
+                using (smtpClient)
+                using (message)
+                {
+                    smtpClient.Send(message);
+                }
             }
             catch
             {
