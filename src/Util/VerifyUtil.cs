@@ -171,9 +171,9 @@ namespace com.evmetra.mongopro.Util
                 .Select<char, Match>(s => regex.Match(s.ToString()))
                 .Where(match => match.Success)
                 .Aggregate<Match, string>(result, (current, match) => current + match.Groups[0].ToString());
-            if (result.Length > 6)
+            if (result.Length > length)
             {
-                result = result.Substring(0, 6);
+                result = result.Substring(0, length);
             }
             else
             {
