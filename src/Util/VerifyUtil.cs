@@ -104,23 +104,23 @@ namespace com.evmetra.mongopro.Util
                 }
             }
             string saltString = GetCreateActivationKeySaltString(6);
-            char[] charArray2 = codeMapCode.ToCharArray();
+            char[] codeMapCharArray = codeMapCode.ToCharArray();
             string saltStringInActivationKey = string.Empty;
-            for (int i = 2; i < charArray2.Length; i += 3)
+            for (int i = 2; i < codeMapCharArray.Length; i += 3)
             {
-                saltStringInActivationKey += charArray2[i].ToString();
+                saltStringInActivationKey += codeMapCharArray[i].ToString();
             }
 
             string expireDateString = string.Empty;
-            int identifyInext = 2;
-            for (int i = 0; i < charArray2.Length; i++)
+            int saltIndex = 2;
+            for (int i = 0; i < codeMapCharArray.Length; i++)
             {
-                if (i == identifyInext)
+                if (i == saltIndex)
                 {
-                    identifyInext += 3;
+                    saltIndex += 3;
                     continue;
                 }
-                expireDateString += charArray2[i].ToString();
+                expireDateString += codeMapCharArray[i].ToString();
             }
             DateTime expireDate;
             if (!DateTime.TryParseExact(expireDateString, "yyyyMMddHHmmss", null, System.Globalization.DateTimeStyles.None, out expireDate))
